@@ -1,0 +1,32 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Internal;
+
+namespace IxlaVo.AspNetCore.Services.RawContent
+{
+    public class RawContentDbContext : DbContext
+    {
+        public RawContentDbContext(DbContextOptions<RawContentDbContext> options)
+            : base(options)
+        {
+            // Runs on every construction; it only creates a missing database and never alters an
+            // existing schema.
+            this.Database.EnsureCreated();
+        }
+
+        protected override void OnModelCreating(ModelBuilder builder)
+        {            
+            try
+            {
+                // Any failure here is swallowed, including an index that already exists, so model
+                // building continues. MySQL scopes index names per table, so both can share
+                // ftsearch_idx.
+                Database.ExecuteSqlRaw("CREATE FULLTEXT INDEX ftsearch_idx ON RawContents(Description);");
+                Database.ExecuteSqlRaw("CREATE FULLTEXT INDEX ftsearch_idx ON PageContents(Html);");
+            }
+            catch { }
+        }
+
+        public DbSet<RawContent> RawContents { get; set; }
+        public DbSet<PageContent> PageContents { get; set; }
+    }
+}
