@@ -33,17 +33,17 @@ public class GalleryController : ControllerBase
 
         if (String.IsNullOrEmpty(search))
         {
-            images = _gallery.GetAllImages().OrderBy(x => x.Slug).Skip((page - 1) * pagelen).Take(pagelen);
+            images = _gallery.GetAllImages();
         }
         else
         {
-            images = _gallery.GetAllImages().Where(x => x.Slug.Contains(search) || x.Description != null && x.Description.Contains(search)).OrderBy(x => x.Slug).Skip((page - 1) * pagelen).Take(pagelen);
+            images = _gallery.GetAllImages().Where(x => x.Slug.Contains(search) || x.Description != null && x.Description.Contains(search));
         }
 
         return new ObjectResult(new
         {
-            list = images.Select(s => new KeyValuePair<string, string>(s.Slug, String.IsNullOrEmpty(s.Description) ? s.Slug : s.Description)),
-            lastpage = (page - 1) * pagelen + pagelen < _gallery.GetAllImages().Count()
+            list = images.OrderBy(x => x.Slug).Skip((page - 1) * pagelen).Take(pagelen).Select(s => new KeyValuePair<string, string>(s.Slug, String.IsNullOrEmpty(s.Description) ? s.Slug : s.Description)),
+            lastpage = (page - 1) * pagelen + pagelen >= images.Count()
         });
 
     }

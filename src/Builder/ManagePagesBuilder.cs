@@ -1,10 +1,12 @@
 using IxlaVo.AspNetCore.Configurations;
 using IxlaVo.AspNetCore.Interfaces;
 using IxlaVo.AspNetCore.Middlewares;
+using IxlaVo.AspNetCore.Routing;
 using IxlaVo.AspNetCore.Services;
 using IxlaVo.AspNetCore.Services.Gallery;
 using IxlaVo.AspNetCore.Services.Images;
 using IxlaVo.AspNetCore.Services.RawContent;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace IxlaVo.AspNetCore.Builder;
@@ -23,6 +25,9 @@ public static class ManagePagesBuilder
         var config = services.BuildServiceProvider().GetService<IConfiguration>();
         // [Gallery] section config
         services.Configure<Gallery>(config.GetSection("Gallery"));
+        services.Configure<MySqlSettings>(config.GetSection("MySql"));
+        services.Configure<Settings>(config.GetSection("Settings"));
+        services.Configure<RouteOptions>(o => o.ConstraintMap["lang"] = typeof(LanguageRouteConstraint));
 
         services.AddScoped<IManagedPageInjector, RawContentManager>();
         services.AddScoped<IManagedPageInjectorFactory, ManagedPageInjectorFactory>();

@@ -64,11 +64,10 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                 };
 
                 // The file name is built from the Id of the fresh Image object, so the stored name
-                // and the default slug both depend on that Id being set at construction; the
-                // INSERT has no Id column.
+                // and the default slug both depend on that Id being set at construction.
                 image.FileName = $"{image.Id}.{extension}";
                 image.Slug = string.IsNullOrEmpty(slug) ? image.Id.ToString() : slug;
-                conn.Execute("INSERT INTO Images (`Slug`, `Description`, `FileName`, `Width`) VALUES (@Slug, @Description, @FileName, @Width)", image);
+                conn.Execute("INSERT INTO Images (`Id`, `Slug`, `Description`, `FileName`, `Width`) VALUES (@Id, @Slug, @Description, @FileName, @Width)", image);
 
                 // Refreshes the slug cache so new slugs appear in page markup without waiting.
                 ReadImagesFromDb();
@@ -81,7 +80,7 @@ namespace IxlaVo.AspNetCore.Services.Gallery
         {
             using (IDbConnection conn = new MySqlConnection(_mysql.Value.ToConnectionsString()))
             {
-                return conn.Query<Image>("SELECT * FROM Images;", null, null, true);
+                return conn.Query<Image>("SELECT * FROM Images;");
             }
 
         }
@@ -102,8 +101,8 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                             {
                                 if (img != null)
                                 {
-                                    image.Width = img.Width;
-                                    image.Height = img.Height;
+                                    image.Width = (int)img.Width;
+                                    image.Height = (int)img.Height;
                                 }
                             }
                         }
@@ -281,12 +280,8 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                     try
                     {
                         var imageSource = new ImageMagick.MagickImage(stream);
-                        // Integer division runs before the multiply, so the height is truncated: a
-                        // 1000x750 source at width 400 gives (750/100)*(40000/1000) = 7*40 = 280,
-                        // not 300. Sources narrower than the target width, or under 100 pixels
-                        // high, make a factor of zero.
-                        var height = (imageSource.Height / 100) * ((width * 100) / imageSource.Width);
-                        imageSource.Resize(new MagickGeometry(width, height));
+                        var height = imageSource.Height * (uint)width / imageSource.Width;
+                        imageSource.Resize(new MagickGeometry((uint)width, height));
 
                         // Директория
                         DirectoryInfo dir = new DirectoryInfo(Path.Combine(_env.WebRootPath, _gallerySettings.Path, width.ToString()));
@@ -423,8 +418,8 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                 using (var img = new MagickImage(f))
                 {
                     var image = fileasslug ?
-                        AddImage(f.Name, f.Extension.Replace(".", ""), img.Width, f.Name.Replace(f.Extension, "")) :
-                        AddImage(f.Name, f.Extension.Replace(".", ""), img.Width);
+                        AddImage(f.Name, f.Extension.Replace(".", ""), (int)img.Width, f.Name.Replace(f.Extension, "")) :
+                        AddImage(f.Name, f.Extension.Replace(".", ""), (int)img.Width);
 
                     if (image == null)
                     {
@@ -450,7 +445,7 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                                         // fails when the target exists.
                                         File.Delete(Path.Combine(rootdir.FullName, update.FileName));
                                         f.MoveTo(Path.Combine(rootdir.FullName, update.FileName));
-                                        update.Width = img.Width;
+                                        update.Width = (int)img.Width;
                                         conn.Execute("UPDATE Images SET `Width` = @width WHERE `Id` = @id", new { id = update.Id, width = update.Width });
                                         continue;
 
@@ -554,8 +549,8 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                         BackgroundColor = MagickColors.LightBlue,
                         FillColor = MagickColors.Black,
 
-                        Width = width,
-                        Height = height
+                        Width = (uint)width,
+                        Height = (uint)height
                     };
 
                     DirectoryInfo dir = new DirectoryInfo(Path.Combine(_env.WebRootPath, _gallerySettings.Path));
@@ -591,15 +586,10 @@ namespace IxlaVo.AspNetCore.Services.Gallery
         {
             using (IDbConnection conn = new MySqlConnection(_mysql.Value.ToConnectionsString()))
             {
-                if (_cache == null || !_cache.TryGetValue("gallery.images", out Dictionary<string, string>? images))
+                if (_cache == null || !_cache.TryGetValue("gallery.images.id", out Dictionary<string, string>? images))
                 {
-                    // This branch keys the cache by Id, while ReadImagesFromDb stores it under the
-                    // same key by Slug; whichever runs first decides what later readers of
-                    // "gallery.images" get.
-                    images = conn.Query<Image>("SELECT `Id`, `FileName` FROM Images", null, null, true).ToDictionary(key => key.Id.ToString(), value => value.FileName);
-                    // When _cache is null the condition is already true, so this call is reached
-                    // with a null cache.
-                    _cache.Set<Dictionary<string, string>>("gallery.images", images);
+                    images = conn.Query<Image>("SELECT `Id`, `FileName` FROM Images").ToDictionary(key => key.Id.ToString(), value => value.FileName);
+                    _cache?.Set<Dictionary<string, string>>("gallery.images.id", images);
                 }
                 return images;
             }
