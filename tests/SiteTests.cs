@@ -28,6 +28,7 @@ public class SiteTests(Site site)
         var html = await site.CreateClient().GetStringAsync("/");
 
         Assert.Contains($"<img alt=\"logo\" data-slug=\"logo\" data-src=\"/gallery/{logo.FileName}\" src=\"/images/empty.png\" class=\"lazy\" />", html);
+        Assert.Contains($"<img alt=\"hero\" data-slug=\"hero?w=300\" src=\"/gallery/{hero.FileName}?w=300\" />", html);
         Assert.Contains($"<div data-background-image=\"/gallery/{hero.FileName}\" class=\"lazy hero\" data-content=\"hero\"></div>", html);
         site.Gallery.RemoveImage(logo.Id);
         site.Gallery.RemoveImage(hero.Id);

@@ -135,7 +135,7 @@ public class GalleryMiddleware
             if (fi.Exists)
             {
 
-                string id = context.Request.Path + "/" + basemin + "/" + fi.Length;
+                string id = context.Request.Path + "/" + basemin + "/" + fi.Length + "/" + fi.LastModified.Ticks;
                 // Generate the ETag
                 byte[] buffer = Encoding.UTF8.GetBytes(id);
                 string etag = GenerateETag(buffer); // MD5
@@ -170,7 +170,7 @@ public class GalleryMiddleware
 
                 if (!nocache)
                 {
-                    context.Response.Headers.Add("last-modified", HeaderDateString(fi.LastModified.Date));
+                    context.Response.Headers.Add("last-modified", HeaderDateString(fi.LastModified.UtcDateTime));
                     context.Response.Headers.Add("ETag", new[] { etag });
                 }
 

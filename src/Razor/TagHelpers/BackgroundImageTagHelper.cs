@@ -39,7 +39,7 @@ namespace IxlaVo.AspNetCore.Razor.TagHelpers
 
             // "lazy" is removed from the existing classes so it is not repeated when put first
             // below.
-            string imageClass = output.Attributes["class"] == null ? "" : output.Attributes["class"].Value!.ToString()!.Replace("lazy", "");
+            string imageClass = output.Attributes["class"] == null ? "" : string.Join(" ", output.Attributes["class"].Value!.ToString()!.Split(' ').Where(c => c != "lazy"));
             // The slug map comes from view data under "images"; without it no URL attribute is
             // added.
             var images = ViewContext.ViewData["images"] as Dictionary<string, string>;

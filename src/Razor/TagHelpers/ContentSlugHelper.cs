@@ -76,7 +76,7 @@ public class ContentSlugHelper: TagHelper
         // Edit form
         if (!string.IsNullOrEmpty(_settings.EditorRole) && ViewContext.HttpContext.User.IsInRole(_settings.EditorRole))
         {
-            string classValue = context.AllAttributes["class"] == null ? string.Empty : context!.AllAttributes["class"].Value.ToString().Replace("editable", "");
+            string classValue = context.AllAttributes["class"] == null ? string.Empty : string.Join(" ", context!.AllAttributes["class"].Value.ToString()!.Split(' ').Where(c => c != "editable"));
             classValue += " editable";
             output.Attributes.RemoveAll("class");
             output.Attributes.Add("class", classValue.Trim());

@@ -49,7 +49,7 @@ public class LazyImageTagHelper: TagHelper
                 {
                     if ( images.TryGetValue(src, out var o))
                     {
-                        src = (srcParts.Length == 1 ? "/" + _conf.Path + "/" + o : $"{_conf.Path}/{o}?{srcParts.Last()}");
+                        src = (srcParts.Length == 1 ? "/" + _conf.Path + "/" + o : $"/{_conf.Path}/{o}?{srcParts.Last()}");
                         output.Attributes.Add("data-slug", context.AllAttributes["src"].Value);
                     }
                 }
@@ -66,7 +66,7 @@ public class LazyImageTagHelper: TagHelper
                 string oldclass = "";
                 if (context.AllAttributes["class"] != null)
                 {
-                    oldclass = context.AllAttributes["class"].Value.ToString().Replace("lazy","") ?? "";
+                    oldclass = string.Join(" ", context.AllAttributes["class"].Value.ToString()!.Split(' ').Where(c => c != "lazy"));
                     output.Attributes.RemoveAll("class");
                 }
                 string classDef = ("lazy " + oldclass).Trim();

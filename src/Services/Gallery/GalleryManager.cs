@@ -270,7 +270,7 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                 }
 
                 var fileInfo = _env.WebRootFileProvider.GetFileInfo(_gallerySettings.Path + "/" + image.FileName);
-                if (fileInfo == null)
+                if (!fileInfo.Exists)
                 {
                     return null;
                 }
@@ -279,7 +279,7 @@ namespace IxlaVo.AspNetCore.Services.Gallery
                 {
                     try
                     {
-                        var imageSource = new ImageMagick.MagickImage(stream);
+                        using var imageSource = new ImageMagick.MagickImage(stream);
                         var height = imageSource.Height * (uint)width / imageSource.Width;
                         imageSource.Resize(new MagickGeometry((uint)width, height));
 
@@ -493,7 +493,7 @@ namespace IxlaVo.AspNetCore.Services.Gallery
             {
                 // Slugs held by more than one row are left out by the HAVING clause, so a
                 // duplicated slug resolves to nothing rather than to an arbitrary file.
-                string sql = @"SELECT i.slug `Key`, i.FileName `Value` FROM Images i GROUP BY i.Slug HAVING COUNT(i.Id) = 1";
+                string sql = @"SELECT i.slug `Key`, MAX(i.FileName) `Value` FROM Images i GROUP BY i.Slug HAVING COUNT(i.Id) = 1";
                 Dictionary<string, string> images = conn.Query<KeyValuePair<string, string>>(sql).ToDictionary(s => s.Key, v => v.Value);
 
                 if (_cache != null)

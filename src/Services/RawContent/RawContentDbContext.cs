@@ -11,15 +11,11 @@ namespace IxlaVo.AspNetCore.Services.RawContent
             // Runs on every construction; it only creates a missing database and never alters an
             // existing schema.
             this.Database.EnsureCreated();
-        }
-
-        protected override void OnModelCreating(ModelBuilder builder)
-        {            
+            // The indexes are made once the model is built and the tables exist.
             try
             {
-                // Any failure here is swallowed, including an index that already exists, so model
-                // building continues. MySQL scopes index names per table, so both can share
-                // ftsearch_idx.
+                // Any failure here is swallowed, including an index that already exists. MySQL
+                // scopes index names per table, so both can share ftsearch_idx.
                 Database.ExecuteSqlRaw("CREATE FULLTEXT INDEX ftsearch_idx ON RawContents(Description);");
                 Database.ExecuteSqlRaw("CREATE FULLTEXT INDEX ftsearch_idx ON PageContents(Html);");
             }
