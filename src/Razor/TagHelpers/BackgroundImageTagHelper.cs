@@ -17,12 +17,12 @@ namespace IxlaVo.AspNetCore.Razor.TagHelpers
     {
         private readonly Settings _settings;
         private readonly IGallery _gallery;
-        private readonly Configurations.Gallery _galleySettings;
-        public BackgroundImageTagHelper(IOptions<Settings> settings, IGallery gallery, IOptions<Configurations.Gallery> galleySettings)
+        private readonly Configurations.Gallery _gallerySettings;
+        public BackgroundImageTagHelper(IOptions<Settings> settings, IGallery gallery, IOptions<Configurations.Gallery> gallerySettings)
         {
             _settings = settings.Value;
             _gallery = gallery;
-            _galleySettings = galleySettings.Value;
+            _gallerySettings = gallerySettings.Value;
         }
 
         [HtmlAttributeNotBound]
@@ -48,7 +48,7 @@ namespace IxlaVo.AspNetCore.Razor.TagHelpers
             // An unknown slug still gets the lazy class and data-content, but no image URL.
             if (images != null && images.TryGetValue(ImageSlug!, out file!))
             {
-                output.Attributes.Add("data-background-image", "/" + _galleySettings.Path + "/" + file);
+                output.Attributes.Add("data-background-image", "/" + _gallerySettings.Path + "/" + file);
             }
 
             output.Attributes.RemoveAll("background-image");
