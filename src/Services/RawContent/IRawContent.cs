@@ -9,12 +9,12 @@ public interface IRawContent: IManagedPageInjector
     string RebuildKey { get; }
     void Init(string slug, string url);
     Dictionary<string, int> GetUrlStatus(Guid id, IEnumerable<string> urls);
-    IEnumerable<IxlaVo.AspNetCore.Services.RawContent.RawContent> GetContents();
-    IEnumerable<IxlaVo.AspNetCore.Services.RawContent.RawContent> GetContents(string url);
-    IEnumerable<IxlaVo.AspNetCore.Services.RawContent.RawContent> Search(string text, string url = "" );
-    IxlaVo.AspNetCore.Services.RawContent.RawContent? Get(Guid id, string url);
-    IxlaVo.AspNetCore.Services.RawContent.RawContent? Get(string slug, string url);
-    IxlaVo.AspNetCore.Services.RawContent.RawContent? AddOrUpdate(IxlaVo.AspNetCore.Services.RawContent.RawContent content);
+    IEnumerable<RawContent> GetContents();
+    IEnumerable<RawContent> GetContents(string url);
+    IEnumerable<RawContent> Search(string text, string url = "" );
+    RawContent? Get(Guid id, string url);
+    RawContent? Get(string slug, string url);
+    RawContent? AddOrUpdate(RawContent content);
     void Remove(Guid id);
     Dictionary<string, RawHtmlElement>? GetPageContent(string url);
 }
